@@ -1408,7 +1408,7 @@ public partial class CaptureOverlayWindow : Window
     }
 
     private void ConfirmTool_OnClick(object sender, RoutedEventArgs e) => ShowPrimaryMenu();
-    private void BackTool_OnClick(object sender, RoutedEventArgs e) => ShowPrimaryMenu();
+    private void BackTool_OnClick(object sender, RoutedEventArgs e) { RemoveAnnotationsFrom(_toolSessionStart); ShowPrimaryMenu(); }
     private void Reset_OnClick(object sender, RoutedEventArgs e) => ResetSelectionState();
     private void Save_OnClick(object sender, RoutedEventArgs e) => SaveSelection();
     private void Cancel_OnClick(object sender, RoutedEventArgs e) => Close();
