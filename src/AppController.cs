@@ -208,7 +208,7 @@ public sealed class AppController : IDisposable
                 FileName = "explorer.exe",
                 Arguments = $"/select,\"{_lastSavedPath}\"",
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
         catch (Exception ex)
         {

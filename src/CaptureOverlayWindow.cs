@@ -804,6 +804,8 @@ public partial class CaptureOverlayWindow : Window
         {
             element.RenderTransform = new TranslateTransform(visual.Offset.X, visual.Offset.Y);
         }
+
+        ClipAnnotationElements(visual);
     }
 
     private void BeginDelete(Point point, ToolFamily family)
@@ -1635,7 +1637,8 @@ public partial class CaptureOverlayWindow : Window
     /// <summary>
     /// The clip is in the element's own coordinates, so the selection is shifted by the element's
     /// Canvas position. Text blocks are positioned with Canvas.SetLeft and SetTop, while lines and
-    /// polylines sit at 0,0, which is the reason NaN is read as 0.
+    /// polylines sit at 0,0, which is the reason NaN is read as 0. The render transform of a move
+    /// shifts the clip too, so the visual's Offset is taken back out to hold it on the selection.
     /// </summary>
     private void ClipAnnotationElements(AnnotationVisual visual)
     {
@@ -1654,8 +1657,8 @@ public partial class CaptureOverlayWindow : Window
             }
 
             element.Clip = new RectangleGeometry(new Rect(
-                _selection.Left - elementLeft,
-                _selection.Top - elementTop,
+                _selection.Left - elementLeft - visual.Offset.X,
+                _selection.Top - elementTop - visual.Offset.Y,
                 _selection.Width,
                 _selection.Height));
         }

@@ -65,8 +65,8 @@ public static class SaveRenderer
 
     /// <summary>
     /// Draws an element where the user sees it: at its Canvas position (NaN read as 0, as the
-    /// overlay's clipping does) plus the visual's move offset, inside its own clip, which moves
-    /// with it as on screen.
+    /// overlay's clipping does) plus the visual's move offset, inside its own clip, which the
+    /// overlay sets so that it stays on the selection after the move, as on screen.
     /// </summary>
     private static void DrawElement(DrawingContext context, UIElement element, Vector offset)
     {
