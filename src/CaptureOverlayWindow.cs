@@ -684,9 +684,8 @@ public partial class CaptureOverlayWindow : Window
         }
 
         textBlock.Text = text;
-        if (visual.Annotation is TextAnnotation)
+        if (visual.Annotation is TextAnnotation current)
         {
-            var current = (TextAnnotation)visual.Annotation;
             // TextAnnotation is rebuilt with `with`, so only the text changes and position, colour
             // and size stay the same.
             visual.Annotation = current with { Text = text };
