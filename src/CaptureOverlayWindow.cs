@@ -211,7 +211,7 @@ public partial class CaptureOverlayWindow : Window
 
         if (_isDrawing && _mode == EditorMode.ArrowDraw)
         {
-            UpdateArrow(point, previewOnly: true);
+            UpdateArrow(point);
         }
     }
 
@@ -510,7 +510,7 @@ public partial class CaptureOverlayWindow : Window
         OverlayCanvas.CaptureMouse();
     }
 
-    private void UpdateArrow(Point end, bool previewOnly = false)
+    private void UpdateArrow(Point end)
     {
         if (_curvedArrow)
         {
