@@ -188,7 +188,7 @@ public sealed class AppController : IDisposable
         _trayIcon?.ShowBalloonTip(
             5000,
             "Capturo",
-            $"Screenshot saved. Click here to open its folder.",
+            "Screenshot saved. Click here to open its folder.",
             Forms.ToolTipIcon.Info);
     }
 
